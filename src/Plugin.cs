@@ -102,6 +102,7 @@ public class Plugin : BaseUnityPlugin
         {
             listening = true;
             Lore.Listen();
+            Casts.Listen();
         }
         Whisper.Tick();
         // Only the host rolls words.
