@@ -2,6 +2,7 @@
 // pocketsphinx (libpocketsphinx3, model from pocketsphinx-en-us), with a grammar made of the
 // recogniser's word list, and answer in Vosk's JSON.
 using System;
+using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
@@ -32,6 +33,7 @@ public class Model
 public class VoskRecognizer : IDisposable
 {
     private const string Ps = "libpocketsphinx.so.3", Base = "libsphinxbase.so.3";
+    private const float Ascale = 1f / 20; // pocketsphinx's default acoustic weight for a grammar
     [DllImport(Ps)] private static extern IntPtr ps_args();
     [DllImport(Base)] private static extern IntPtr cmd_ln_parse_r(IntPtr config, IntPtr defn, int argc, string[] argv, int strict);
     [DllImport(Ps)] private static extern IntPtr ps_init(IntPtr config);
@@ -43,8 +45,11 @@ public class VoskRecognizer : IDisposable
     [DllImport(Ps)] private static extern int ps_end_utt(IntPtr ps);
     [DllImport(Ps)] private static extern int ps_process_raw(IntPtr ps, short[] data, nint samples, int noSearch, int fullUtt);
     [DllImport(Ps)] private static extern byte ps_get_in_speech(IntPtr ps);
-    [DllImport(Ps)] private static extern IntPtr ps_get_hyp(IntPtr ps, out int score);
     [DllImport(Ps)] private static extern IntPtr ps_seg_iter(IntPtr ps);
+    [DllImport(Ps)] private static extern IntPtr ps_get_lattice(IntPtr ps);
+    [DllImport(Ps)] private static extern IntPtr ps_lattice_bestpath(IntPtr dag, IntPtr lm, float lwf, float ascale);
+    [DllImport(Ps)] private static extern int ps_lattice_posterior(IntPtr dag, IntPtr lm, float ascale);
+    [DllImport(Ps)] private static extern IntPtr ps_lattice_seg_iter(IntPtr dag, IntPtr link, float lwf);
     [DllImport(Ps)] private static extern IntPtr ps_seg_next(IntPtr seg);
     [DllImport(Ps)] private static extern IntPtr ps_seg_word(IntPtr seg);
     [DllImport(Ps)] private static extern int ps_seg_prob(IntPtr seg, out int ascr, out int lscr, out int lback);
@@ -93,7 +98,7 @@ public class VoskRecognizer : IDisposable
         }
         inSpeech = false;
         ps_end_utt(ps);
-        var found = Words().ToArray();
+        var found = Words(true);
         result = "{\"result\" : [" + string.Join(", ", found.Select(w =>
                      $"{{\"conf\" : {w.Conf.ToString("0.000000", CultureInfo.InvariantCulture)}, \"word\" : \"{w.Word}\"}}"))
                  + "], \"text\" : \"" + string.Join(" ", found.Select(w => w.Word)) + "\"}";
@@ -101,24 +106,38 @@ public class VoskRecognizer : IDisposable
         return true;
     }
 
-    /// <summary>The words of the ended utterance, with their posterior probability; no silences or noises.</summary>
-    private System.Collections.Generic.IEnumerable<(string Word, double Conf)> Words()
+    /// <summary>The words of the best path so far, with their posterior probability once the utterance has
+    /// ended (1 before that); silences and noises are left out, and so, mid-utterance, are the words that no pause follows yet.</summary>
+    private List<(string Word, double Conf)> Words(bool ended)
     {
         var logmath = ps_get_logmath(ps);
-        for (var seg = ps_seg_iter(ps); seg != IntPtr.Zero; seg = ps_seg_next(seg))
+        var words = new List<(string Word, double Conf)>();
+        var settled = 0;
+        // Once the utterance has ended, its lattice gives each word of the best path its posterior.
+        var lattice = ended ? ps_get_lattice(ps) : IntPtr.Zero;
+        var best = lattice == IntPtr.Zero ? IntPtr.Zero : ps_lattice_bestpath(lattice, IntPtr.Zero, 1f, Ascale);
+        if (best != IntPtr.Zero)
+            ps_lattice_posterior(lattice, IntPtr.Zero, Ascale);
+        for (var seg = best != IntPtr.Zero ? ps_lattice_seg_iter(lattice, best, 1f) : ps_seg_iter(ps); seg != IntPtr.Zero; seg = ps_seg_next(seg))
         {
             var word = Marshal.PtrToStringUTF8(ps_seg_word(seg)) ?? "";
-            if (word.Length == 0 || word[0] is '<' or '[')
+            if (word.Length == 0 || word[0] is '(')
+                continue; // a grammar's empty step
+            if (word[0] is '<' or '[')
+            {
+                settled = words.Count;
                 continue;
+            }
             var alternative = word.IndexOf('(');
-            yield return (alternative > 0 ? word[..alternative] : word, logmath_exp(logmath, ps_seg_prob(seg, out _, out _, out _)));
+            words.Add((alternative > 0 ? word[..alternative] : word, Math.Min(1, logmath_exp(logmath, ps_seg_prob(seg, out _, out _, out _)))));
         }
+        return ended ? words : words[..settled];
     }
 
     public string Result() => result;
 
     public string PartialResult() =>
-        "{\"partial\" : \"" + (inSpeech ? Marshal.PtrToStringUTF8(ps_get_hyp(ps, out _)) ?? "" : "") + "\"}";
+        "{\"partial\" : \"" + (inSpeech ? string.Join(" ", Words(false).Select(w => w.Word)) : "") + "\"}";
 
     public void Reset()
     {
