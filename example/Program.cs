@@ -25,7 +25,7 @@ public sealed class Host : IDisposable
         Plugin = new GameObject("BepInEx_Manager").AddComponent<Magic.Plugin>();
 
         run = new GameObject("Run Manager").AddComponent<RunManager>();
-        run.levelCurrent = new Level("Level 1", true);
+        run.levelCurrent = new Level { name = "Level 1", isLevel = true };
         var player = new GameObject("Player");
         var view = player.AddComponent<PhotonView>();
         view.ViewID = 1;
@@ -73,8 +73,8 @@ public sealed class Host : IDisposable
                 break;
             case "/say": Say(arg); break;
             case "/wait": Frames(float.Parse(arg, System.Globalization.CultureInfo.InvariantCulture)); break;
-            case "/level": run.levelsCompleted++; run.levelCurrent = new Level($"Level {run.levelsCompleted + 1}", true); break;
-            case "/run": run.levelsCompleted = 0; run.levelCurrent = new Level("Level 1", true); break;
+            case "/level": run.levelsCompleted++; run.levelCurrent = new Level { name = $"Level {run.levelsCompleted + 1}", isLevel = true }; break;
+            case "/run": run.levelsCompleted = 0; run.levelCurrent = new Level { name = "Level 1", isLevel = true }; break;
             case "/reload": Plugin.Config.Reload(); break;
             default:
                 if (line.Trim().Length > 0)

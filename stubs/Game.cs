@@ -17,10 +17,9 @@ public static class SemiFunc
         UnityEngine.Object.FindObjectsByType<PlayerAvatar>(FindObjectsSortMode.None).FirstOrDefault(a => a.isLocal);
 }
 
-public class Level(string name, bool isLevel) : UnityEngine.Object
+public class Level : UnityEngine.Object
 {
-    public override string name { get; set; } = name;
-    public bool isLevel = isLevel; // false for the lobby and the shop
+    public bool isLevel; // false for the lobby and the shop
 }
 
 public class RunManager : MonoBehaviour

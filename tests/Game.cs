@@ -33,7 +33,8 @@ internal sealed class Game : IDisposable
                     + "[Modifier.Rapid]\nWords = rapid\n" + config;
         File.WriteAllText(ConfigPath, config);
         Host = new Host(Dir);
-        Host.Frames(0.1f);
+        for (var i = 0; i < 100 && !Log.Contains("speech "); i++)
+            Host.Frames(0.1f);
     }
 
     public string ConfigPath => Path.Combine(Dir, "cam.magic.cfg");

@@ -15,7 +15,6 @@ public class JobTests
     public void StartWritesEverySettingDropsOldOnesAndLoadsSpeech()
     {
         using var game = new Game("[General]\nFoo = 1\n");
-        game.Run("/wait 1");
         var config = File.ReadAllText(game.ConfigPath);
         Assert.DoesNotContain("Foo", config);
         foreach (var setting in new[] { "TTSSpeed = 1.6", "MinConfidence = 0.65", "MaxWords = 3", "WhisperVolume = 0.4", "EnergyCostAdd = 1" })
@@ -31,8 +30,8 @@ public class JobTests
     {
         using var game = new Game("[Shape.Fireball]\nDamage = 150\n");
         Assert.Contains("damage 240, blast 48 within 0.88 m, speed 16.5, lifetime 6 s, knockback 11, size 1.2, battery 1/4",
-            game.Run("fireball scorch", "/wait 1.8"));
-        Assert.DoesNotContain("shoots", game.Run("/wait 2.3", "hello there", "/wait 1.7"));
+            game.Run("fireball scorch", "/wait 2"));
+        Assert.DoesNotContain("shoots", game.Run("/wait 2.5", "hello there", "/wait 1.7"));
         Assert.DoesNotContain("shoots", game.Run("/drop", "fireball", "/wait 1.7"));
     }
 
@@ -43,9 +42,9 @@ public class JobTests
         var noShape = game.Run("scorch", "/wait 0.4");
         Assert.Contains("damage 10, blast 20 within 5 m", noShape);
         Assert.Contains("[screen] A modifier needs a shape to shape.", noShape);
-        Assert.Contains("[screen] Two shapes can't share one spell.", game.Run("/wait 1", "fireball bolt", "/wait 0.4"));
+        Assert.Contains("[screen] Two shapes can't share one spell.", game.Run("/wait 1.2", "fireball bolt", "/wait 0.4"));
         // Two fizzles have left two bars; fireball and scorch cost three.
-        Assert.Contains("[screen] Not enough charge for that spell.", game.Run("/wait 1", "fireball scorch", "/wait 0.4"));
+        Assert.Contains("[screen] Not enough charge for that spell.", game.Run("/wait 1.2", "fireball scorch", "/wait 0.4"));
     }
 
     [Fact]
@@ -82,7 +81,7 @@ public class JobTests
     {
         using var game = new Game("[Voice]\nLog = true\n");
         var fireball = game.Speech("fireball");
-        var heard = game.Run("/wait 1", "/say " + fireball, "/wait 4");
+        var heard = game.Run("/say " + fireball, "/wait 4");
         Assert.Contains("voice cast: \"fireball\"", heard);
         Assert.Contains("damage 120", heard);
         Assert.DoesNotContain("voice cast", game.Run("/say " + game.Speech("fireball", 0.005f), "/wait 3"));

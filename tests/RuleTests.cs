@@ -45,19 +45,21 @@ public class RuleTests
     {
         using var game = new Game("[Voice]\nLog = true\nNoShapeSeconds = 3\n");
         var blast = game.Speech("blast");
-        Assert.DoesNotContain("heard", game.Run("/wait 1", "/say " + blast, "/wait 2.5"));
+        Assert.DoesNotContain("heard", game.Run("/say " + blast, "/wait 2.5"));
         var late = game.Run("/wait 3");
         Assert.Contains("heard \"blast\" (no shape", late);
         Assert.Contains("[screen] A modifier needs a shape to shape.", late);
 
-        game.Host.Plugin.Config.Bind("Voice", "MinConfidence", 0f).Value = 0.95f;
-        Assert.DoesNotContain("heard", game.Run("/wait 1", "/say " + blast, "/wait 5"));
-
-        game.Host.Plugin.Config.Bind("Voice", "MinLoudness", 0f).Value = 0.9f;
-        var quiet = game.Run("/say " + game.Speech("fireball"), "/wait 3");
+        var loudness = game.Host.Plugin.Config.Bind("Voice", "MinLoudness", 0f);
+        loudness.Value = 0.9f;
+        var quiet = game.Run("/wait 1", "/say " + game.Speech("fireball"), "/wait 3");
         Assert.Contains("heard \"fireball\"", quiet);
         Assert.Contains("ignored, too quiet", quiet);
         Assert.DoesNotContain("shoots", quiet);
+
+        loudness.Value = 0.02f;
+        game.Host.Plugin.Config.Bind("Voice", "MinConfidence", 0f).Value = 0.95f;
+        Assert.DoesNotContain("heard", game.Run("/say " + blast, "/wait 5"));
     }
 
     [Fact]
