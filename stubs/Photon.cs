@@ -24,7 +24,7 @@ namespace ExitGames.Client.Photon
 
 namespace Photon.Realtime
 {
-    public enum ReceiverGroup { Others, All, MasterClient }
+    public enum ReceiverGroup { Others, All }
 
     public class RaiseEventOptions
     {

@@ -123,10 +123,7 @@ public class AudioSource : Behaviour
     public void Play(float seconds) => playingUntil = Time.unscaledTime + seconds;
 }
 
-public struct Rect(float x, float y, float width, float height)
-{
-    public float x = x, y = y, width = width, height = height;
-}
+public readonly record struct Rect(float x, float y, float width, float height);
 
 public static class GUI
 {

@@ -84,6 +84,7 @@ public class VoskRecognizer : IDisposable
         ps_start_utt(ps);
     }
 
+    /// <summary>Results always carry their words.</summary>
     public void SetWords(bool words) { }
 
     /// <summary>Takes audio; true when an utterance has ended (speech, then silence), and Result has it.</summary>
