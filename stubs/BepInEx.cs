@@ -65,10 +65,7 @@ namespace BepInEx.Logging
 
 namespace BepInEx.Configuration
 {
-    public sealed record ConfigDefinition(string Section, string Key)
-    {
-        public override string ToString() => Section + "." + Key;
-    }
+    public sealed record ConfigDefinition(string Section, string Key);
 
     public abstract class AcceptableValueBase
     {

@@ -11,8 +11,7 @@ namespace ExitGames.Client.Photon
 {
     public struct SendOptions
     {
-        public bool Reliability;
-        public static readonly SendOptions SendReliable = new() { Reliability = true };
+        public static readonly SendOptions SendReliable = new();
     }
 
     public class EventData
@@ -55,15 +54,11 @@ namespace Photon.Pun
                 return false;
             var others = options.TargetActors?.Where(a => a != LocalActorNumber).ToArray() ?? [];
             if (others.Length > 0)
-                Console.WriteLine($"[photon] event {eventCode} to actor {string.Join(", ", others)}: {Show(eventContent)}");
+                Console.WriteLine($"[photon] event {eventCode} to actor {string.Join(", ", others)}: {eventContent}");
             if (options.TargetActors?.Contains(LocalActorNumber) ?? options.Receivers != ReceiverGroup.Others)
                 NetworkingClient.Receive(new EventData { Code = eventCode, CustomData = eventContent });
             return true;
         }
-
-        private static string Show(object? o) => o is System.Collections.IEnumerable e and not string
-            ? "[" + string.Join(", ", e.Cast<object>().Select(Show)) + "]"
-            : Convert.ToString(o, System.Globalization.CultureInfo.InvariantCulture) ?? "null";
     }
 
     public class PhotonView : UnityEngine.MonoBehaviour

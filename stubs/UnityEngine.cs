@@ -9,7 +9,7 @@ using System.Reflection;
 
 namespace UnityEngine;
 
-public enum FindObjectsSortMode { None, InstanceID }
+public enum FindObjectsSortMode { None }
 
 public class Object
 {
