@@ -91,9 +91,9 @@ internal sealed class Listener
             // ±32767 rather than wrapping when cast to short.
             s[i] = (short)(System.Math.Clamp(buf[i * channels], -1f, 1f) * 32767f);
         }
-        // TryAdd returns false and drops the block when the queue already holds 200 blocks. It
-        // also drops blocks once the queue has been completed.
-        queue.TryAdd(s);
+        // TryAdd returns false and drops the block when the queue already holds 200 blocks. Once
+        // the queue has been completed it throws instead, and the block is dropped here.
+        try { queue.TryAdd(s); } catch (InvalidOperationException) { }
     }
 
     // Already the right depth, so only the interleaving needs undoing.
@@ -105,7 +105,7 @@ internal sealed class Listener
         {
             s[i] = buf[i * channels];
         }
-        queue.TryAdd(s);
+        try { queue.TryAdd(s); } catch (InvalidOperationException) { }
     }
 
     // Pull the words and their confidence out of Vosk's JSON results.

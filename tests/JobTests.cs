@@ -85,6 +85,10 @@ public class JobTests
         Assert.Contains("voice cast: \"fireball\"", heard);
         Assert.Contains("damage 120", heard);
         Assert.DoesNotContain("voice cast", game.Run("/say " + game.Speech("fireball", 0.005f), "/wait 3"));
+        // A frame that the old voice still sends after a new voice is made is dropped.
+        var old = (Photon.Voice.LocalVoiceFramed<short>)game.Host.Player.voiceChat.localVoice!;
+        game.Host.Player.voiceChat.Hear([], 16000, 1);
+        old.PushData(new short[441]);
         Assert.DoesNotContain("voice cast", game.Run("/drop", "/say " + fireball, "/wait 3"));
     }
 
