@@ -86,11 +86,6 @@ namespace BepInEx.Configuration
         public AcceptableValueBase? AcceptableValues { get; } = acceptableValues;
     }
 
-    public sealed class SettingChangedEventArgs(ConfigEntryBase changedSetting) : EventArgs
-    {
-        public ConfigEntryBase ChangedSetting { get; } = changedSetting;
-    }
-
     public abstract class ConfigEntryBase(ConfigFile file, ConfigDefinition definition, ConfigDescription description)
     {
         public ConfigFile ConfigFile { get; } = file;
@@ -130,7 +125,7 @@ namespace BepInEx.Configuration
                 if (Equals(this.value, value))
                     return;
                 this.value = value;
-                ConfigFile.OnSettingChanged(this);
+                ConfigFile.OnSettingChanged();
             }
         }
 
@@ -156,10 +151,10 @@ namespace BepInEx.Configuration
         /// <summary>Entries read from the file that no setting has bound.</summary>
         protected Dictionary<ConfigDefinition, string> OrphanedEntries { get; } = [];
 
-        public event EventHandler<SettingChangedEventArgs>? SettingChanged;
+        public event EventHandler? SettingChanged;
         public event EventHandler? ConfigReloaded;
 
-        internal void OnSettingChanged(ConfigEntryBase entry) => SettingChanged?.Invoke(this, new SettingChangedEventArgs(entry));
+        internal void OnSettingChanged() => SettingChanged?.Invoke(this, EventArgs.Empty);
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description) where T : notnull
             => Bind(section, key, defaultValue, new ConfigDescription(description));
