@@ -78,7 +78,7 @@ public sealed class Spell
             return null;
         }
 
-        var s = new Spell { ShapeId = (int)f[2], Fizzle = (Fizzle)(int)f[3], Detail = (int)f[4] };
+        var s = new Spell { ShapeId = (int)f[2], Fizzle = (Fizzle)f[3], Detail = (int)f[4] };
         for (var i = 0; i < StatCount; i++)
         {
             s.Stats[i] = f[5 + i];
@@ -125,12 +125,13 @@ public static class SpellBook
     public const float MaxSplashRadius = 5f;
 
     // The stats that take a flat Add as well as a multiplier.
-    private static bool HasAdd(int stat) => stat is 6 or 7 or 8;
+    private static bool HasAdd(int stat) =>
+        (Stat)stat is Stat.ChargeSeconds or Stat.ReloadSeconds or Stat.EnergyCost;
 
     /// <summary>
-    /// Stat 6 takes an Add in -5..5. Stats 7 and 8 take an Add in -10..10.
+    /// ChargeSeconds takes an Add in -5..5. ReloadSeconds and EnergyCost take an Add in -10..10.
     /// </summary>
-    private static (float Lo, float Hi) AddRange(int stat) => stat == 6
+    private static (float Lo, float Hi) AddRange(int stat) => (Stat)stat == Stat.ChargeSeconds
         ? (-5f, 5f)
         : (-10f, 10f);
 
@@ -201,11 +202,11 @@ public static class SpellBook
     {
         for (var i = 0; i < Spell.StatCount; i++)
         {
-            var help = i switch
+            var help = (Stat)i switch
             {
-                9 => "Fireball size: 1 = normal. Changes both how big it looks and how big a target it hits.",
-                8 => "Battery bars this spell uses. The wand's total is Hatter's Ember Wand FireballsPerCharge setting.",
-                2 => "Blast radius in metres. Hits everyone inside, the caster included. Capped at the largest blast the explosion can show.",
+                Stat.Size => "Fireball size: 1 = normal. Changes both how big it looks and how big a target it hits.",
+                Stat.EnergyCost => "Battery bars this spell uses. The wand's total is Hatter's Ember Wand FireballsPerCharge setting.",
+                Stat.BlastRadius => "Blast radius in metres. Hits everyone inside, the caster included. Capped at the largest blast the explosion can show.",
                 _ => "",
             };
             role.Values[i] = cfg.Bind(section, ((Stat)i).ToString(), stats[i],
@@ -219,7 +220,7 @@ public static class SpellBook
         var role = new Role { Id = id, Name = name, IsShape = false };
         role.WordsEntry = cfg.Bind(section, "Words", words,
             "Words for this modifier, separated by commas. One is picked each run. Without a shape word in the phrase it fizzles.");
-        // The Adds come after the ten multipliers, one for each of stats 6, 7 and 8 in order.
+        // The Adds come after the ten multipliers, one for each of ChargeSeconds, ReloadSeconds and EnergyCost in order.
         // Example: for Scorch the last three values are the Adds, 0, 0 and 1.
         var next = Spell.StatCount; // the Adds follow the multipliers
         for (var i = 0; i < Spell.StatCount; i++)
@@ -362,8 +363,8 @@ public static class SpellBook
             var mult = mod.Value(i);
             var add = mod.AddOf(i);
             var higher = HigherIsBetter[i];
-            var worseMult = i != 9 && (higher ? mult < 1f : mult > 1f);
-            var worseAdd = i != 9 && (higher ? add < 0f : add > 0f);
+            var worseMult = i != (int)Stat.Size && (higher ? mult < 1f : mult > 1f);
+            var worseAdd = i != (int)Stat.Size && (higher ? add < 0f : add > 0f);
             if (worseMult)
             {
                 // Only the distance from 1 is scaled. Example: a multiplier of 0.8 with k = 1.5
