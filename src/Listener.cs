@@ -89,7 +89,7 @@ internal sealed class Listener
         {
             // Samples are clamped to -1..1 before scaling, so that out-of-range floats saturate at
             // ±32767 rather than wrapping when cast to short.
-            s[i] = (short)(System.Math.Clamp(buf[i * channels], -1f, 1f) * 32767f);
+            s[i] = (short)(Math.Clamp(buf[i * channels], -1f, 1f) * 32767f);
         }
         // TryAdd returns false and drops the block when the queue already holds 200 blocks. Once
         // the queue has been completed it throws instead, and the block is dropped here.
@@ -128,7 +128,7 @@ internal sealed class Listener
         }
         // An empty block counts as silent rather than dividing by zero. The divisor 32768 keeps
         // full scale just under 1.
-        return s.Length == 0 ? 0f : (float)(System.Math.Sqrt(sum / s.Length) / 32768.0);
+        return s.Length == 0 ? 0f : (float)(Math.Sqrt(sum / s.Length) / 32768.0);
     }
 
     private void Run()
@@ -212,13 +212,13 @@ internal sealed class Listener
                     }
                 }
 
-                var phrase2 = Join(pending, pendingPartial);
-                if (phrase2.Length == 0)
+                var soFar = Join(pending, pendingPartial);
+                if (soFar.Length == 0)
                 {
                     continue;
                 }
 
-                var shaped = HasShape(phrase2);
+                var shaped = HasShape(soFar);
                 // A phrase without a shape word is finished only after VoiceNoShapeSeconds with no
                 // change. Those phrases reach Parse and fizzle as NoShape.
                 if (!shaped && !(now - lastSpeech >= Plugin.VoiceNoShapeSeconds.Value))
@@ -226,7 +226,7 @@ internal sealed class Listener
                     continue;
                 }
 
-                Finish(phrase2, spoken, shaped ? "shape heard" : "no shape");
+                Finish(soFar, spoken, shaped ? "shape heard" : "no shape");
                 // After a finish the recognizer is reset so the next phrase starts clean.
                 rec.Reset();
                 pending = pendingPartial = "";
