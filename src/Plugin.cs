@@ -61,7 +61,6 @@ public class Plugin : BaseUnityPlugin
         Config.SettingChanged += (_, _) => SpellBook.WordsVersion++;
         Config.ConfigReloaded += (_, _) => SpellBook.WordsVersion++;
 
-        // Per class, so one hook that no longer lines up with the game costs only itself.
         var harmony = new Harmony(Guid);
         // Each patch class is applied on its own, so one failed hook does not stop the rest.
         foreach (var type in typeof(Plugin).Assembly.GetTypes())
@@ -75,7 +74,7 @@ public class Plugin : BaseUnityPlugin
         R.Check();
         SpellBook.RollWords();
         if (VoiceEnabled.Value)
-            Speech.Load(System.IO.Path.GetDirectoryName(Info.Location)!);
+            Speech.Load(Path.GetDirectoryName(Info.Location)!);
     }
 
     /// <summary>Drops settings that this version no longer binds from the config file.</summary>
@@ -83,7 +82,7 @@ public class Plugin : BaseUnityPlugin
     {
         // Entries read from the file that no setting bound are orphans. Clearing them before Save
         // drops them from the file.
-        var orphans = HarmonyLib.AccessTools.Property(typeof(ConfigFile), "OrphanedEntries")
+        var orphans = AccessTools.Property(typeof(ConfigFile), "OrphanedEntries")
             ?.GetValue(Config) as System.Collections.Generic.Dictionary<ConfigDefinition, string>;
         if (orphans == null || orphans.Count == 0)
             return;
