@@ -220,8 +220,8 @@ public static class SpellBook
         var role = new Role { Id = id, Name = name, IsShape = false };
         role.WordsEntry = cfg.Bind(section, "Words", words,
             "Words for this modifier, separated by commas. One is picked each run. Without a shape word in the phrase it fizzles.");
-        // The Adds come after the ten multipliers, one for each of ChargeSeconds, ReloadSeconds and EnergyCost in order.
-        // Example: for Scorch the last three values are the Adds, 0, 0 and 1.
+        // The Adds come after the ten multipliers, one for each of ChargeSeconds, ReloadSeconds and
+        // EnergyCost in order. Example: for Scorch the last three values are the Adds, 0, 0 and 1.
         var next = Spell.StatCount; // the Adds follow the multipliers
         for (var i = 0; i < Spell.StatCount; i++)
         {
